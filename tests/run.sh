@@ -45,9 +45,10 @@ set_sd open "$(sd 0480 00)"
 check "unprotected rewritten" "$(run open)" "/0"
 check "unprotected rewritten protected" "$(stored open)" "$(sd 0490 00)"
 
-ln -s file link
+touch target && ln -s target link
 touch linked && ln linked linked2
 check "symbolic link refused" "$(run link)" "unsafe/3"
+check "link target untouched" "$(stored target)" ""
 check "hard-linked file refused" "$(run linked)" "unsafe/3"
 check "hard-linked file untouched" "$(stored linked)" ""
 
