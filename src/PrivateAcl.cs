@@ -154,10 +154,9 @@ internal static class PrivateAcl
                     }
                     catch
                     {
-                        // unchecked((uint)int.MinValue) is 0x80000000, equal to Protected, so the
-                        // restore keeps the saved descriptor's protection state.
+                        // The restore keeps the saved descriptor's protection state.
                         step = "rollback";
-                        Write(writer, before, Locked(new RawSecurityDescriptor(before, 0)) ? unchecked((uint)int.MinValue) : Unprotected);
+                        Write(writer, before, Locked(new RawSecurityDescriptor(before, 0)) ? Protected : Unprotected);
                         // A differing SDDL throws a new exception reported as "rollback-0";
                         // otherwise the original is rethrown as "verify" with its code, 0 for a
                         // mismatch.
