@@ -72,7 +72,7 @@ internal static class PrivateAcl
         // ReadControl value, is treated as failure.
         GetKernelObjectSecurity(file, Dacl, null, 0U, out needed);
         if (needed == 0U || needed > ReadControl) throw new Win32Exception();
-        byte[] bytes = new byte[checked((int)needed)];
+        byte[] bytes = new byte[needed];
         if (!GetKernelObjectSecurity(file, Dacl, bytes, needed, out needed)) throw new Win32Exception();
         return bytes;
     }
