@@ -77,12 +77,12 @@ internal static class PrivateAcl
         return bytes;
     }
 
-    static bool Locked(RawSecurityDescriptor sd)
+    static bool IsProtected(RawSecurityDescriptor sd)
     {
         return (sd.ControlFlags & ControlFlags.DiscretionaryAclProtected) != 0;
     }
 
-    static string Text(byte[] data)
+    static string Sddl(byte[] data)
     {
         return new RawSecurityDescriptor(data, 0).GetSddlForm(AccessControlSections.Access);
     }
@@ -92,15 +92,15 @@ internal static class PrivateAcl
         RawSecurityDescriptor view = new RawSecurityDescriptor(actual, 0);
         // Requires the protected flag and exactly two ACEs, compared in either order, so swapped
         // user and SYSTEM entries still match.
-        if (!Locked(view) || view.DiscretionaryAcl == null || view.DiscretionaryAcl.Count != 2) return false;
+        if (!IsProtected(view) || view.DiscretionaryAcl == null || view.DiscretionaryAcl.Count != 2) return false;
         RawAcl a = view.DiscretionaryAcl;
         RawAcl b = wanted.DiscretionaryAcl;
         return a[0].Equals(b[0]) && a[1].Equals(b[1]) || a[1].Equals(b[0]) && a[0].Equals(b[1]);
     }
 
-    static void Write(SafeFileHandle h, byte[] bytes, uint flags)
+    static void Write(SafeFileHandle file, byte[] bytes, uint flags)
     {
-        if (!SetKernelObjectSecurity(h, Dacl | flags, bytes)) throw new Win32Exception();
+        if (!SetKernelObjectSecurity(file, Dacl | flags, bytes)) throw new Win32Exception();
     }
 
     static int Main(string[] args)
@@ -156,11 +156,11 @@ internal static class PrivateAcl
                     {
                         // The restore keeps the saved descriptor's protection state.
                         step = "rollback";
-                        Write(writer, before, Locked(new RawSecurityDescriptor(before, 0)) ? Protected : Unprotected);
+                        Write(writer, before, IsProtected(new RawSecurityDescriptor(before, 0)) ? Protected : Unprotected);
                         // A differing SDDL throws a new exception reported as "rollback-0";
                         // otherwise the original is rethrown as "verify" with its code, 0 for a
                         // mismatch.
-                        if (Text(Read(writer)) != Text(before)) throw new InvalidOperationException();
+                        if (Sddl(Read(writer)) != Sddl(before)) throw new InvalidOperationException();
                         step = "verify";
                         throw;
                     }
